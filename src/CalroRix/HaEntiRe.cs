@@ -129,7 +129,7 @@ namespace CalroRix
             // This is built before MarkAttached, so no change notification is sent for the initial
             // page.
             _ui = BuildUi();
-            ConfigurationController = BuildConfiguration(baseArgs, controllerId);
+            ConfigurationController = BuildConfiguration(baseArgs, controllerId, ApplyConfiguration);
         }
 
         internal DataDrivenConfigurationController ConfigurationController { get; private set; }
@@ -158,7 +158,7 @@ namespace CalroRix
         /// </summary>
         internal void MarkAttached() { lock (_lock) { _attached = true; } }
 
-        private static ConfigurationItemDefinition Item(
+        internal static ConfigurationItemDefinition Item(
             string id, string title, string description,
             string valueType, string def)
         {
@@ -178,8 +178,9 @@ namespace CalroRix
             };
         }
 
-        private DataDrivenConfigurationController BuildConfiguration(
-            DataDrivenConfigurationControllerArgs baseArgs, string controllerId)
+        internal static DataDrivenConfigurationController BuildConfiguration(
+            DataDrivenConfigurationControllerArgs baseArgs, string controllerId,
+            Func<DataDrivenConfigurationController.ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply)
         {
             var items = new List<ConfigurationItemDefinition>();
             items.Add(Item("ShowInRoom", "Show on Room Page",
@@ -210,7 +211,7 @@ namespace CalroRix
                     defs,
                     null, null, null,
                     baseArgs.Logger),
-                ApplyConfiguration,
+                apply,
                 null,
                 null);
         }
@@ -308,7 +309,7 @@ namespace CalroRix
             return char.ToUpperInvariant(s[0]) + s.Substring(1);
         }
 
-        private string ValueText(HaState s)
+        internal static string ValueText(HaState s)
         {
             // Unavailable is checked before the domain, so an unavailable binary sensor shows
             // Unavailable rather than No.
@@ -363,7 +364,7 @@ namespace CalroRix
             return list;
         }
 
-        private static string X(string t)
+        internal static string X(string t)
         {
             // & is replaced first so the entities added after it are not escaped twice. Results go
             // inside double-quoted attributes.
@@ -474,7 +475,7 @@ namespace CalroRix
                 "</controls></layout></layouts></uidefinition>";
         }
 
-        private static string Card(string id, string title, string line1, string line2)
+        internal static string Card(string id, string title, string line1, string line2)
         {
             // line2label is left out when line2 is null or empty, so the card shows one line.
             return "<textdisplay id=\"" + id + "\" title=\"" + X(title) +
@@ -482,7 +483,7 @@ namespace CalroRix
                 (string.IsNullOrEmpty(line2) ? "" : " line2label=\"" + X(line2) + "\"") + "/>";
         }
 
-        private static string Section(string id, string header, List<string> cards)
+        internal static string Section(string id, string header, List<string> cards)
         {
             // An empty group yields nothing, so no header appears for it.
             if (cards.Count == 0) return "";

@@ -104,7 +104,9 @@ namespace CalroRix
         /// A custom icon replaces both the on and the off icon, so the icon then no longer shows
         /// the state.
         /// </summary>
-        private string IconFor(bool on) { return string.IsNullOrEmpty(_customIcon) ? (on ? "icPowerOn" : "icPowerOff") : _customIcon; }
+        private string IconFor(bool on) { return IconFor(_customIcon, on); }
+
+        internal static string IconFor(string customIcon, bool on) { return string.IsNullOrEmpty(customIcon) ? (on ? "icPowerOn" : "icPowerOff") : customIcon; }
 
         internal HaOutlet(string controllerId, string entityId, string name, HaCommandSink send, DataDrivenConfigurationControllerArgs baseArgs)
             : base(controllerId)
@@ -253,7 +255,9 @@ namespace CalroRix
         [EntityProperty(Id = "mainTitle")] public string MainTitle { get; private set; }
         [EntityProperty(Id = "lastResult")] public string LastResult { get; private set; }
 
-        private void AddUiCommand(string id, string title, Action run)
+        private void AddUiCommand(string id, string title, Action run) { AddCommand(this, id, UiCommand(id, title, run)); }
+
+        internal static CommandInstance UiCommand(string id, string title, Action run)
         {
             var def = new DriverEntityCommandDefinition(new Dictionary<string, DriverEntityParameterDefinition>(), null, null,
                 new DriverEntityLocalizedString(title));
@@ -265,7 +269,7 @@ namespace CalroRix
                     try { run(); } catch (Exception) { }
                     if (cb != null) cb(DriverEntityCommandResult.Completed);
                 }, new string[0]);
-            AddCommand(this, id, cmd);
+            return cmd;
         }
 
         private void DoReboot()
