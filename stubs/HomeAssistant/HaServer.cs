@@ -157,11 +157,6 @@ public sealed class HaServer
             }
             await Answer(ctx, 200, all);
         }
-        else if (parts.Length == 3 && parts[0] == "api" && parts[1] == "states" && method == "GET")
-        {
-            JsonObject s = Get(parts[2]);
-            await Answer(ctx, s == null ? 404 : 200, s ?? new JsonObject { ["message"] = "Entity not found." });
-        }
         else if (parts.Length == 3 && parts[0] == "api" && parts[1] == "states" && method == "POST")
         {
             string state = body?["state"]?.GetValue<string>();
@@ -170,7 +165,10 @@ public sealed class HaServer
             await Answer(ctx, created ? 201 : 200, Set(parts[2], state, body["attributes"]?.AsObject() ?? new JsonObject()));
         }
         else if (parts.Length == 3 && parts[0] == "api" && parts[1] == "states" && method == "DELETE")
-            await Answer(ctx, Delete(parts[2]) ? 200 : 404, new JsonObject { ["message"] = "Entity removed." });
+        {
+            bool removed = Delete(parts[2]);
+            await Answer(ctx, removed ? 200 : 404, new JsonObject { ["message"] = removed ? "Entity removed." : "Entity not found." });
+        }
         else if (parts.Length == 4 && parts[0] == "api" && parts[1] == "services" && method == "POST")
             await CallService(ctx, parts[2], parts[3], body as JsonObject ?? new JsonObject());
         else

@@ -18,6 +18,8 @@ public sealed class DeviceTileTests : WithHa
         Wait.Until(() => host.Prop("ha_fan_bed", "mainIcon") == "icPowerOn");
         Assert.StartsWith("On", host.Prop("ha_fan_bed", "mainStatus"));
 
+        host.Configure("ha_fan_bed", Crestron.DeviceDrivers.SDK.DataDrivenConfigurationController.ApplyConfigurationAction.Initialize, ("TileIcon", "icFan"));
+        Assert.Equal("icFan", host.Prop("ha_fan_bed", "mainIcon"));
         Ha.Set("sensor.bed_humidity", "52", null);
         Wait.Until(() => host.Prop("ha_fan_bed", "extension:uiDefinition").Contains("line1label=\"52%\""));
     }

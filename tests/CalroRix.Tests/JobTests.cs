@@ -97,6 +97,7 @@ public sealed class JobTests : WithHa
     public void LiveUpdates_ReachTheirDeviceWithoutAPoll()
     {
         using var host = Host.Linked(Ha);
+        Thread.Sleep(1000);    // the refresh that auth_ok runs
         int reads = Ha.StateReads;
         Ha.Set("binary_sensor.front_door", "on", null);
         Wait.Until(() => host.Prop("ha_binary_sensor_front_door", "mainStatus") == "Yes");
@@ -186,6 +187,7 @@ public sealed class JobTests : WithHa
     public void Dispose_StopsTheStreamAndThePolls()
     {
         var host = Host.Linked(Ha, ("PollSeconds", 10L));
+        Thread.Sleep(1000);    // the refresh that auth_ok runs
         host.Dispose();
         Wait.Until(() => Ha.Subscribers == 0);
         int reads = Ha.StateReads;
