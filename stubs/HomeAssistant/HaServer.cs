@@ -53,6 +53,9 @@ public sealed class HaServer
         Port = new Uri(_app.Urls.First()).Port;
     }
 
+    /// <summary>Completes on Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() { return _app.WaitForShutdownAsync(); }
+
     public async Task StopAsync()
     {
         DropStreams();
