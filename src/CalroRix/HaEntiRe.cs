@@ -158,7 +158,7 @@ namespace CalroRix
         /// </summary>
         internal void MarkAttached() { lock (_lock) { _attached = true; } }
 
-        internal static ConfigurationItemDefinition Item(
+        private static ConfigurationItemDefinition Item(
             string id, string title, string description,
             string valueType, string def)
         {

@@ -28,7 +28,10 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
         public DriverEntityValue(bool value) { Value = value; }
         public DriverEntityValue(long value) { Value = value; }
         public DriverEntityValue(string value) { Value = value; }
-        internal DriverEntityValue(object value, bool wrap) { Value = value; }
+        private DriverEntityValue(object value) { Value = value; }
+
+        /// <summary>Any other value: a range or a dictionary.</summary>
+        internal static DriverEntityValue Wrap(object value) { return new DriverEntityValue(value); }
 
         public object Value { get; }
 
@@ -291,7 +294,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         {
             object v = _properties[id].GetValue(this);
             if (v is int i) return new DriverEntityValue((long)i);
-            return new DriverEntityValue(v, true);
+            return DriverEntityValue.Wrap(v);
         }
 
         public void ExecuteCommand(string id, IDictionary<string, DriverEntityValue> args, Action<DriverEntityCommandResult> resultCallback)
@@ -331,7 +334,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         protected DriverEntityValue CreateValueForEntries<T>(IDictionary<string, T> entries)
         {
-            return new DriverEntityValue(new Dictionary<string, T>(entries), true);
+            return DriverEntityValue.Wrap(new Dictionary<string, T>(entries));
         }
 
         protected CommandInstance GetCommand(string id)
