@@ -39,9 +39,8 @@ namespace CalroRix
     //  worker thread inside HaPlatform, never on the driver's main thread, so
     //  a slow or dead HA server can only ever stall the one worker thread.
     //
-    //  TLS: accepts the server's certificate without validation, because a
-    //  Home Assistant instance almost always presents a self-signed
-    //  certificate.
+    //  TLS: the server's certificate must be valid for its host, so the
+    //  token is never handed to a server that nothing vouches for.
     // =========================================================================
     internal sealed class HaResult
     {
@@ -133,10 +132,10 @@ namespace CalroRix
 
                 if (Https)
                 {
-                    // Accept self-signed certs.
+                    // Only a certificate that is valid for the host is accepted.
                     req.ServerCertificateValidationCallback = delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
                     {
-                        return true;
+                        return errors == SslPolicyErrors.None;
                     };
                 }
 

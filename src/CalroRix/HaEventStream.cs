@@ -1,4 +1,5 @@
 using System;
+using System.Net.Security;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -20,8 +21,8 @@ namespace CalroRix
     //  onError and tried again after a pause, until Stop. The callbacks run on
     //  the reader; an exception from one does not end the stream.
     //
-    //  TLS: accepts the server's certificate without validation, as HaClient
-    //  does.
+    //  TLS: the server's certificate must be valid for its host, as for
+    //  HaClient.
     // =========================================================================
     internal sealed class HaEventStream
     {
@@ -84,8 +85,8 @@ namespace CalroRix
                     {
                         if (_https)
                         {
-                            // Accept self-signed certs.
-                            ws.Options.RemoteCertificateValidationCallback = delegate { return true; };
+                            // Only a certificate that is valid for the host is accepted.
+                            ws.Options.RemoteCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
                         }
                         await ws.ConnectAsync(_uri, token).ConfigureAwait(false);
                         _socket = ws;

@@ -336,7 +336,6 @@ namespace CalroRix
         internal void ApplyPower(HaState p)
         {
             string txt = "";
-            bool on;
             // Unavailable or unknown readings, and states that do not parse as a number, leave the
             // text empty.
             if (!p.Unavailable && p.State != "unknown")
@@ -363,11 +362,11 @@ namespace CalroRix
                 if (_powerText == txt && !linkChanged) return;
                 _powerLinked = true;
                 _powerText = txt;
-                on = _on;
+                // This re-applies the current on/off, still under the lock so a switch made
+                // meanwhile is not overwritten, and the status text and the tile page pick up the
+                // new reading. It raises no event: the state is the one already recorded.
+                SetInner(_on);
             }
-            // This re-applies the current on/off so the status text and the tile page pick up the
-            // new reading.
-            Set(on);
         }
 
         /// <summary>Apply HA's current outlet state: reachability plus on/off.</summary>

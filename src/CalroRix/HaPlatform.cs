@@ -825,6 +825,8 @@ namespace CalroRix
             }
             lock (_stateLock)
             {
+                // A worker queued by Start sees the new generation and installs nothing.
+                _generation++;
                 StopConnections();
             }
             base.Dispose();

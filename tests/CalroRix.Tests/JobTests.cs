@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Crestron.DeviceDrivers.EntityModel;
 using Xunit;
@@ -43,6 +46,25 @@ public sealed class JobTests : WithHa
         Assert.Contains("rejected this token", errors.ItemErrors["Token"]);
         errors = host.Configure("$root", Action.Apply, ("_Port_", closed), ("Token", "wrong"));
         Assert.Contains("Could not reach Home Assistant at 127.0.0.1:" + closed, errors.ItemErrors["Token"]);
+
+        // A server whose certificate nothing vouches for is not handed the token.
+        using var cert = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var tls = new TcpListener(IPAddress.Loopback, 0);
+        tls.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using TcpClient c = await tls.AcceptTcpClientAsync();
+                using var ssl = new SslStream(c.GetStream());
+                try { await ssl.AuthenticateAsServerAsync(cert); await ssl.ReadAsync(new byte[4096]); await ssl.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\n{}"u8.ToArray()); }
+                catch (Exception) { }
+            }
+        });
+        errors = host.Configure("$root", Action.Apply, ("_Port_", (long)((IPEndPoint)tls.LocalEndpoint).Port), ("Token", "wrong"));
+        tls.Stop();
+        Assert.Contains("Could not reach Home Assistant", errors.ItemErrors["Token"]);
         Assert.Equal(new[] { "$root" }, host.Driver.Ids);
 
         Assert.Null(host.Configure("$root", Action.Apply, ("_Port_", (long)Ha.Port), ("Token", Host.Token)));
@@ -189,6 +211,9 @@ public sealed class JobTests : WithHa
         var host = Host.Linked(Ha, ("PollSeconds", 10L));
         Thread.Sleep(1000);    // the refresh that auth_ok runs
         host.Dispose();
+        var early = new Host();    // disposed while the worker that Load queued still probes
+        early.Configure("$root", Action.Load, ("_Host_", "127.0.0.1"), ("_Port_", (long)Ha.Port), ("Token", Host.Token));
+        early.Dispose();
         Wait.Until(() => Ha.Subscribers == 0);
         int reads = Ha.StateReads;
         Thread.Sleep(4000);    // past the stream's pause before it connects again
