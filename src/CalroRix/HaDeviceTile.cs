@@ -246,7 +246,7 @@ namespace CalroRix
         {
             var sb = new StringBuilder();
             if (!string.IsNullOrEmpty(_label))
-                sb.Append("<subheader id=\"hdrLabel\" label=\"" + HaGroupTile.X(_label) + "\"/>");
+                sb.Append("<subheader id=\"hdrLabel\" label=\"" + HaGroupTile.XmlEscape(_label) + "\"/>");
             sb.Append(HaGroupTile.Section("sStatus", "Status", new List<string>
                 { HaGroupTile.Card("cState", "State", _state == null ? "..." : HaGroupTile.ValueText(_state), null) }));
             var readings = new List<string>();

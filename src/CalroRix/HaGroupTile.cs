@@ -364,7 +364,7 @@ namespace CalroRix
             return list;
         }
 
-        internal static string X(string t)
+        internal static string XmlEscape(string t)
         {
             // & is replaced first so the entities added after it are not escaped twice. Results go
             // inside double-quoted attributes.
@@ -450,7 +450,7 @@ namespace CalroRix
         {
             StringBuilder sb = new StringBuilder();
             if (!string.IsNullOrEmpty(_label))
-                sb.Append("<subheader id=\"hdrLabel\" label=\"" + X(_label) + "\"/>");
+                sb.Append("<subheader id=\"hdrLabel\" label=\"" + XmlEscape(_label) + "\"/>");
 
             if (_members.Count == 0)
                 sb.Append("<subheader id=\"hdrWait\" label=\"Waiting for Home Assistant...\"/>");
@@ -459,7 +459,7 @@ namespace CalroRix
             foreach (HaState s in OrderedLocked())
             {
                 sb.Append("<subheader id=\"row" + n + "\" label=\""
-                    + X(ShortName(s) + ": " + ValueText(s)) + "\"/>");
+                    + XmlEscape(ShortName(s) + ": " + ValueText(s)) + "\"/>");
                 n++;
             }
 
@@ -478,9 +478,9 @@ namespace CalroRix
         internal static string Card(string id, string title, string line1, string line2)
         {
             // line2label is left out when line2 is null or empty, so the card shows one line.
-            return "<textdisplay id=\"" + id + "\" title=\"" + X(title) +
-                "\" line1label=\"" + X(line1) + "\"" +
-                (string.IsNullOrEmpty(line2) ? "" : " line2label=\"" + X(line2) + "\"") + "/>";
+            return "<textdisplay id=\"" + id + "\" title=\"" + XmlEscape(title) +
+                "\" line1label=\"" + XmlEscape(line1) + "\"" +
+                (string.IsNullOrEmpty(line2) ? "" : " line2label=\"" + XmlEscape(line2) + "\"") + "/>";
         }
 
         internal static string Section(string id, string header, List<string> cards)
@@ -488,7 +488,7 @@ namespace CalroRix
             // An empty group yields nothing, so no header appears for it.
             if (cards.Count == 0) return "";
             StringBuilder sb = new StringBuilder();
-            sb.Append("<subheader id=\"" + id + "Hdr\" label=\"" + X(header) + "\"/>");
+            sb.Append("<subheader id=\"" + id + "Hdr\" label=\"" + XmlEscape(header) + "\"/>");
             sb.Append("<controlgroup>");
             foreach (string c in cards) sb.Append(c);
             sb.Append("</controlgroup>");
@@ -574,7 +574,7 @@ namespace CalroRix
 
             StringBuilder sb = new StringBuilder();
             if (!string.IsNullOrEmpty(_label))
-                sb.Append("<subheader id=\"hdrLabel\" label=\"" + X(_label) + "\"/>");
+                sb.Append("<subheader id=\"hdrLabel\" label=\"" + XmlEscape(_label) + "\"/>");
             if (ordered.Count == 0)
                 sb.Append("<subheader id=\"hdrWait\" label=\"Waiting for Home Assistant...\"/>");
 
