@@ -26,9 +26,9 @@ namespace CalroRix
             HaPlatform platform = new HaPlatform(args, impl);
 
             ConfigurableDriverEntity entity = new ConfigurableDriverEntity(
-                ((BaseDriverEntity)platform).ControllerId, platform, platform.ConfigurationController);
+                platform.ControllerId, platform, platform.ConfigurationController);
 
-            return new DispatchingDeviceController((IDriverEntity)entity, args, null);
+            return new DispatchingDeviceController(entity, args, null);
         }
     }
 
@@ -316,7 +316,7 @@ namespace CalroRix
         // 0-255 brightness is converted on the way back:
         //   received pct = round(brightness * 100 / 255)
         private static readonly DriverEntityValueRange Range =
-            new DriverEntityValueRange((double?)0, (double?)100, (double?)1);
+            new DriverEntityValueRange(0, 100, 1);
 
         internal HaLightDimmer(string controllerId, string entityId, HaCommandSink send)
             : base(controllerId)

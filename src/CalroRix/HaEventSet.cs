@@ -59,10 +59,9 @@ namespace CalroRix
                 var cmdDef = new DriverEntityCommandDefinition(
                     new Dictionary<string, DriverEntityParameterDefinition>(),
                     null, null, new DriverEntityLocalizedString("Test - " + name));
-                var k = key;
                 _addCommand(cmdId, new HaTestEventCommand(cmdId, cmdDef,
                     new DriverEntityCommandMetadata(true, false),
-                    () => Raise(k)));
+                    () => Raise(key)));
                 return true;
             }
         }

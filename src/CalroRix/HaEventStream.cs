@@ -95,8 +95,7 @@ namespace CalroRix
                         string message;
                         while ((message = await Receive(ws, token).ConfigureAwait(false)) != null)
                         {
-                            string m = message;
-                            Call(() => _onMessage(m));
+                            Call(() => _onMessage(message));
                         }
                         if (!token.IsCancellationRequested) { Call(() => _onError("connection closed by the server")); }
                     }

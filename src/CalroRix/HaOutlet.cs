@@ -59,11 +59,11 @@ namespace CalroRix
             string stateText = _on ? "On" : "Off";
             var sb = new StringBuilder();
             if (!string.IsNullOrEmpty(_label))
-                sb.Append("<subheader id=\"hdrLabel\" label=\"" + HaOutlet.XmlEscape(_label) + "\"/>");
+                sb.Append("<subheader id=\"hdrLabel\" label=\"" + XmlEscape(_label) + "\"/>");
             sb.Append("<subheader id=\"sStatusHdr\" label=\"Status\"/><controlgroup>");
             sb.Append("<textdisplay id=\"cState\" title=\"Outlet\" line1label=\"" + stateText + "\"/>");
             if (_powerLinked)
-                sb.Append("<textdisplay id=\"cPower\" title=\"Power Use\" line1label=\"" + HaOutlet.XmlEscape(_on ? power : "Off") + "\"/>");
+                sb.Append("<textdisplay id=\"cPower\" title=\"Power Use\" line1label=\"" + XmlEscape(_on ? power : "Off") + "\"/>");
             sb.Append("</controlgroup>");
             sb.Append("<subheader id=\"sCtlHdr\" label=\"Controls\"/><controlgroup>");
             sb.Append("<button id=\"btnOn\" label=\"Turn On\" action=\"command:on\" icon=\"icPowerOn\"/>");
@@ -91,7 +91,7 @@ namespace CalroRix
                    "\" showinroompage=\"#" + (_showRoom ? "true" : "false") + "\"/>" +
                    "<layouts><layout id=\"MainPage\" isdefaultlayout=\"#true\" title=\"{mainTitle}\">" +
                    "<controls>" +
-                   (string.IsNullOrEmpty(_label) ? "" : "<subheader id=\"hdrLabel\" label=\"" + HaOutlet.XmlEscape(_label) + "\"/>") +
+                   (string.IsNullOrEmpty(_label) ? "" : "<subheader id=\"hdrLabel\" label=\"" + XmlEscape(_label) + "\"/>") +
                    "<buttongroup id=\"bg1\">" +
                    "<button id=\"btnOn\" label=\"On\" action=\"command:on\" icon=\"icPowerOn\"/>" +
                    "<button id=\"btnOff\" label=\"Off\" action=\"command:off\" icon=\"icPowerOff\"/>" +
@@ -114,8 +114,8 @@ namespace CalroRix
             _entityId = entityId;
             _send = send;
             _ev = new HaEventSet(
-                (id, e) => base.AddEvent(this, id, e),
-                (id, cmd) => base.AddCommand(this, id, cmd));
+                (id, e) => AddEvent(this, id, e),
+                (id, cmd) => AddCommand(this, id, cmd));
             // These keys are the ones SetInner raises. Each one creates an "evt:" event and a
             // "test:" command.
             _ev.Ensure("on", "Turned On");

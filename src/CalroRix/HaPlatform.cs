@@ -46,7 +46,7 @@ namespace CalroRix
             DataDrivenConfigurationControllerArgs configArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
             _baseConfigArgs = configArgs;
             ConfigurationController = new DelegateDataDrivenConfigurationController(configArgs, ApplyConfigurationItems,
-                (DelegateDataDrivenConfigurationController.SetTransportImplementationFunc)null, (Action)null);
+                null, null);
 
             try
             {
@@ -290,7 +290,7 @@ namespace CalroRix
 
                 var removed = new List<string>();
                 foreach (KeyValuePair<string, Record> kv in _records)
-                    removed.Add(((BaseDriverEntity)kv.Value.Entity).ControllerId);
+                    removed.Add(kv.Value.Entity.ControllerId);
                 _records.Clear();
 
                 ManagedDevices = new Dictionary<string, Definitions.PlatformManagedDevice>();
@@ -757,7 +757,7 @@ namespace CalroRix
 
             foreach (string id in gone)
             {
-                removed.Add(((BaseDriverEntity)_records[id].Entity).ControllerId);
+                removed.Add(_records[id].Entity.ControllerId);
                 _records.Remove(id);
                 changed = true;
             }
@@ -788,7 +788,7 @@ namespace CalroRix
                     else if (rec.Domain == "sensor" || rec.Domain == "binary_sensor" || rec.Domain == "person" || rec.Domain == "group")
                         category = Definitions.DeviceUxCategory.Sensor;
 
-                    devices[((BaseDriverEntity)rec.Entity).ControllerId] =
+                    devices[rec.Entity.ControllerId] =
                         new Definitions.PlatformManagedDevice(category, rec.State.Name, "Home Assistant", rec.Domain, rec.State.EntityId);
                 }
                 ManagedDevices = devices;

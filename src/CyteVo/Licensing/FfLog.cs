@@ -92,7 +92,7 @@ namespace CyteVo.Licensing {
             // own thread.
             try
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(delegate(object o)
+                ThreadPool.QueueUserWorkItem(delegate(object o)
                 {
                     Write(product, driver, "CONNECTION PROBLEM: " + what + ": " + detail
                         + " | internet: " + InternetState());
