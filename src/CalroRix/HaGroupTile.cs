@@ -539,9 +539,9 @@ namespace CalroRix
                 // A character must follow "_phase_", so meter_phase_a_current gives phase A.
                 if (i >= 0 && i + 7 < id.Length)
                 {
-                    string lg = id.Substring(i + 7, 1).ToUpperInvariant();
+                    string letter = id.Substring(i + 7, 1).ToUpperInvariant();
                     HaState[] pr;
-                    if (!phase.TryGetValue(lg, out pr)) { pr = new HaState[2]; phase[lg] = pr; }
+                    if (!phase.TryGetValue(letter, out pr)) { pr = new HaState[2]; phase[letter] = pr; }
                     // Current goes to slot 0 and any other class to slot 1. A later non-current
                     // member of the same phase replaces an earlier one, and phase members never
                     // reach the other sections.

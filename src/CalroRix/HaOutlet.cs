@@ -232,8 +232,8 @@ namespace CalroRix
                     {
                         // The icon is recomputed because setting or clearing a custom icon changes
                         // it without any state change.
-                        var ni = IconFor(_on);
-                        if (MainIcon != ni) { MainIcon = ni; if (_attached) Notify("mainIcon", ni); }
+                        var newIcon = IconFor(_on);
+                        if (MainIcon != newIcon) { MainIcon = newIcon; if (_attached) Notify("mainIcon", newIcon); }
                         _ui = BuildUi();
                         if (_attached) Notify("extension:uiDefinition", _ui);
                     }
