@@ -18,9 +18,6 @@ namespace CyteVo.Licensing {
     /// </summary>
     public sealed class FfGate : IDisposable {
 
-        private static readonly string[] Dirs = new string[]
-            { "/ftp/.config/sysdata/cache", "/temp/sysdata/cache" };
-
         private const string Folder = "tr";
         private const int TrialDays = 30;
         private static readonly TimeSpan Every = TimeSpan.FromHours(1);
@@ -89,7 +86,7 @@ namespace CyteVo.Licensing {
         private DateTime TrialStart()
         {
             bool found = false;
-            foreach (string dir in Dirs)
+            foreach (string dir in FfWake.Dirs)
             {
                 try
                 {
@@ -106,7 +103,7 @@ namespace CyteVo.Licensing {
             if (found) { return DateTime.MinValue; }
 
             DateTime now = DateTime.UtcNow;
-            foreach (string dir in Dirs)
+            foreach (string dir in FfWake.Dirs)
             {
                 try
                 {

@@ -19,9 +19,6 @@ namespace CyteVo.Licensing {
     /// </summary>
     internal static class FfLicense {
 
-        private static readonly string[] Dirs = new string[]
-            { "/ftp/.config/sysdata/cache", "/temp/sysdata/cache" };
-
         private const string Folder = "lc";
 
         /// <summary>
@@ -59,7 +56,7 @@ namespace CyteVo.Licensing {
             if (string.IsNullOrEmpty(mac)) { return false; }
 
             byte[] message = Encoding.ASCII.GetBytes("FF-LIC|" + product + "|" + mac);
-            foreach (string dir in Dirs)
+            foreach (string dir in FfWake.Dirs)
             {
                 try
                 {
